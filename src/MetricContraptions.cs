@@ -123,6 +123,66 @@ namespace RuntimeMonitoring
    }
 
    /// <summary>
+   /// The CounterType of an EventCounter payload: a sampled value, or the increment since the last report.
+   /// </summary>
+   public enum CounterKind
+   {
+      Mean,
+      Sum
+   }
+
+   /// <summary>
+   /// One metric and its aggregation for the current window, kept as double bits through AtomicDouble so
+   /// that one thread records while another takes the window.
+   /// </summary>
+   internal class MetricSlot
+   {
+      public string Name { get; set; }
+      public IDictionary<string, object> Tags { get; set; }
+      public string Unit { get; set; }
+      public string Category { get; set; }
+      public CounterKind Kind { get; set; }
+
+      private long _sum;
+      private long _totalSum;
+      private long _prev;
+      private long _last;
+      private long _count;
+      private long _min = AtomicDouble.DoubleToLongBits(double.NaN);
+      private long _max = AtomicDouble.DoubleToLongBits(double.NaN);
+
+      public void Record(double value)
+      {
+         AtomicDouble.Add(ref _sum, value);
+         AtomicDouble.Add(ref _totalSum, value);
+         Interlocked.Increment(ref _count);
+         AtomicDouble.Min(ref _min, value);
+         AtomicDouble.Max(ref _max, value);
+         AtomicDouble.Write(ref _last, value);
+      }
+
+      public MetricAggregationSnapshot TakeWindow(double seconds)
+      {
+         var sum = AtomicDouble.Exchange(ref _sum, 0);
+         var count = Interlocked.Exchange(ref _count, 0);
+         var last = AtomicDouble.Read(ref _last);
+         return new MetricAggregationSnapshot
+         {
+            Sum = sum,
+            TotalSum = AtomicDouble.Read(ref _totalSum),
+            Prev = AtomicDouble.Exchange(ref _prev, last),
+            Count = count,
+            Min = AtomicDouble.Exchange(ref _min, double.NaN),
+            Max = AtomicDouble.Exchange(ref _max, double.NaN),
+            Avg = sum / count,
+            Last = last,
+            RatePerSecond = Kind == CounterKind.Sum ? sum / seconds : (double?)null,
+            Unit = Unit
+         };
+      }
+   }
+
+   /// <summary>
    /// Atomic registry for metric slots. Each unique (metricName + tagsKey) gets a stable index.
    /// </summary>
    internal class MetricRegistry
@@ -198,6 +258,8 @@ namespace RuntimeMonitoring
       /// the current length.
       /// </summary>
       public int Count => Math.Min(_nextIndex, _slots.Length);
+
+      public MetricSlot GetSlot(int index) => Volatile.Read(ref _slots[index]);
 
       public IEnumerable<(int index, MetricSlot slot)> EnumerateSlots()
       {
