@@ -232,7 +232,12 @@ namespace RuntimeMonitoring
          };
          // The slot is fully built before it is published, so a reader through Volatile.Read never
          // sees a half-filled slot.
-         Volatile.Write(ref _slots[newIndex], slot);
+         // It is written under the grow lock, so a growth that copies the array can't run between
+         // the read of _slots and the write and leave the slot behind in the old array.
+         lock (_growLock)
+         {
+            Volatile.Write(ref _slots[newIndex], slot);
+         }
          return newIndex;
       }
 

@@ -1,12 +1,27 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Threading.Tasks;
+using System.Threading;
 using Xunit;
 
 namespace RuntimeMonitoring
 {
    public class MetricContraptionsTests
    {
+      // Own threads, started together, as the test host's busy pool would run a parallel loop on
+      // one thread.
+      private static void RunOnTwoThreads(Action<int> work)
+      {
+         var start = new Barrier(2);
+         var threads = Enumerable.Range(0, 2).Select(t => new Thread(() =>
+         {
+            start.SignalAndWait();
+            work(t);
+         })).ToList();
+         threads.ForEach(t => t.Start());
+         threads.ForEach(t => t.Join());
+      }
+
       [Fact]
       public void RegistryKeysByNameAndTagSetAndStaysReachablePastItsFirstArray()
       {
@@ -20,6 +35,17 @@ namespace RuntimeMonitoring
          var indices = Enumerable.Range(0, 300).Select(i => registry.GetOrCreateIndex("n" + i, null, "", "", CounterKind.Sum)).ToList();
          Assert.All(Enumerable.Range(0, 300), i => Assert.Equal("n" + i, registry.GetSlot(indices[i]).Name));
          Assert.Equal(303, registry.EnumerateSlots().Count());
+
+         // Threads that register while another grows the array lose no slot.
+         for (var round = 0; round < 5000; round++)
+         {
+            var shared = new MetricRegistry();
+            RunOnTwoThreads(t =>
+            {
+               for (var i = t; i < 300; i += 2) shared.GetOrCreateIndex("n" + i, null, "", "", CounterKind.Sum);
+            });
+            Assert.Equal(300, shared.EnumerateSlots().Count());
+         }
       }
 
       [Fact]
@@ -48,9 +74,9 @@ namespace RuntimeMonitoring
       public void AtomicAddFromManyThreadsLosesNoAddition()
       {
          long bits = 0;
-         Parallel.For(0, 8, new ParallelOptions { MaxDegreeOfParallelism = 8 }, _ =>
+         RunOnTwoThreads(_ =>
          {
-            for (var i = 0; i < 100_000; i++) AtomicDouble.Add(ref bits, 1);
+            for (var i = 0; i < 400_000; i++) AtomicDouble.Add(ref bits, 1);
          });
          Assert.Equal(800_000.0, AtomicDouble.Read(ref bits));
       }
