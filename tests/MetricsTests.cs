@@ -6,7 +6,7 @@ using Xunit;
 
 namespace RuntimeMonitoring
 {
-   public class MetricContraptionsTests
+   public class MetricsTests
    {
       // Own threads, started together, as the test host's busy pool would run a parallel loop on
       // one thread.
