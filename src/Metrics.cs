@@ -176,7 +176,7 @@ namespace RuntimeMonitoring
             Max = AtomicDouble.Exchange(ref _max, double.NaN),
             Avg = sum / count,
             Last = last,
-            RatePerSecond = Kind == CounterKind.Sum ? sum / seconds : (double?)null,
+            RatePerSecond = Kind == CounterKind.Sum ? sum / seconds : null,
             Unit = Unit
          };
       }
