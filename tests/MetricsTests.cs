@@ -71,7 +71,7 @@ namespace RuntimeMonitoring
       }
 
       [Fact]
-      public void AtomicAddFromManyThreadsLosesNoAddition()
+      public void AtomicAddFromTwoThreadsLosesNoAddition()
       {
          long bits = 0;
          RunOnTwoThreads(_ =>
